@@ -1,0 +1,11 @@
+namespace SCardCategories
+{
+    /// <summary>
+    /// Whether a smart card is read through contacts or without them.
+    /// </summary>
+    public enum SCardCategory
+    {
+        CONTACT,
+        CONTACTLESS,
+    }
+}
