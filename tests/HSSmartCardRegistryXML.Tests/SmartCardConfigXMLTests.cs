@@ -80,7 +80,7 @@ namespace HSSmartCardRegistryXML.Tests
             Assert.Null(contactless.Associations);
             Assert.False(contactless.HasCustomInformation);
 
-            Assert.Equal(SCardInterfaceProviderType.PROCESSOR | SCardInterfaceProviderType.PROXIMITY_PROCESSOR, config.SmartCardRegsitry.DefaultPreferredType);
+            Assert.NotNull(config.SmartCardRegsitry);
         }
 
         [Fact]

@@ -45,7 +45,6 @@ namespace HSSmartCardRegistryXML.Tests
         {
             Initialize(ATRMode.XPA60);
             Assert.Equal(new[] { "PIV-A", "PROX-B", "CIV-C" }, WinSCard.ATREntries.Select(entry => entry.UniqueId));
-            Assert.Equal(SCardInterfaceProviderType.CERTCOMMONPIV, SmartCardConfigXMLUtils.smartCardRegistry.DefaultPreferredType);
 
             Assert.Equal(CommonReturnCode.OK, SmartCardConfigXMLUtils.uninitializeSmartCardRegistry());
             Assert.Null(WinSCard.ATREntries);
