@@ -1155,8 +1155,8 @@ namespace HSSmartCardRegistryXML
 
                     asc_applets = null;
 
-                    //assumes two attributes are present
-                    string itAppletName = parentNode.Attributes[0].Value;
+                    //assumes the AliasName attribute is present
+                    string itAppletName = parentNode.Attributes.GetNamedItem("AliasName").Value;
 
                     if (parentNode.Attributes.Count > 1)
                     {
@@ -1173,7 +1173,7 @@ namespace HSSmartCardRegistryXML
                         asc_applets = new AssociatedSmartCardApplets(itAppletName);
 
                     //process the applets.. the container contains an AppletID, an optional applet alias and an optional applet name.
-                    foreach (XmlNode itNode in parentNode)
+                    foreach (XmlNode itNode in parentNode.SelectNodes("Applet"))
                     {
                         XmlNodeList keySizeNodes = itNode.SelectNodes("KeySizes/KeySize");
                         KeySizes keySizes = 0;

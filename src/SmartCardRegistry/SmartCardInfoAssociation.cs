@@ -73,7 +73,7 @@ namespace SmartCardPlatformConfig
                 }
 
                 SmartCardDLLContainerEntry container = _dllContainerEntries.Find(entry => entry.UniqueName == chosen.AssociationID);
-                outDllEntry = container?.SmartCardDLLEntries.Find(entry => entry.ProviderType == chosen.ProviderType);
+                outDllEntry = container?.SmartCardDLLEntries.Find(entry => (entry.ProviderType & chosen.ProviderType & type) != 0);
                 if (outDllEntry == null)
                 {
                     throw new CommonException($"No Smart Card DLL entry of the provider type {chosen.ProviderType} in '{chosen.AssociationID}'", CommonReturnCode.ERR_NOT_FOUND);

@@ -356,7 +356,7 @@ namespace HSSmartCardRegistryXML
                     {
                         if ((item != null) &&
                             ((item as AssociatedSmartCardDLL).ATRMode == ActiveATRMode) &&
-                            (item.ProviderType == SCardInterfaceProviderType.CERTCOMMONPIV))
+                            ((item.ProviderType & SCardInterfaceProviderType.CERTCOMMONPIV) != 0))
                         {
                             outDllAssoc = item;
                             break;
