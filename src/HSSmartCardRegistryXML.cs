@@ -99,7 +99,7 @@ namespace HSSmartCardRegistryXML
             if (string.IsNullOrWhiteSpace(xmlFile))
                 throw new CommonException(SCardRegXMLRes.XMLFILEORSTRINGISINVALID, CommonReturnCode.HS_ERROR_INVALID_INPUT);
 
-            if ((int)options == 0)
+            if (options == SmartCardConfigOptions.UNKNOWN)
                 throw new CommonException(SCardRegXMLRes.XMLCONFIGOPTIONSINVALID, CommonReturnCode.HS_ERROR_INVALID_INPUT);
 
             if (!options.HasFlag(SmartCardConfigOptions.INLINE))
@@ -410,7 +410,7 @@ namespace HSSmartCardRegistryXML
                 if (string.IsNullOrWhiteSpace(xmlFilePathOrXmlContent))
                     throw new CommonException(SCardRegXMLRes.XMLFILEORSTRINGISINVALID, CommonReturnCode.HS_ERROR_INVALID_INPUT);
 
-                if ((int)options == 0)
+                if (options == SmartCardConfigOptions.UNKNOWN)
                     throw new CommonException(SCardRegXMLRes.XMLCONFIGOPTIONSINVALID, CommonReturnCode.HS_ERROR_INVALID_INPUT);
 
 
@@ -598,7 +598,7 @@ namespace HSSmartCardRegistryXML
                 if (string.IsNullOrWhiteSpace(xmlFile))
                     throw new CommonException(SCardRegXMLRes.XMLFILEORSTRINGISINVALID, CommonReturnCode.HS_ERROR_INVALID_INPUT);
 
-                if ((int)options == 0)
+                if (options == SmartCardConfigOptions.UNKNOWN)
                     throw new CommonException(SCardRegXMLRes.XMLCONFIGOPTIONSINVALID, CommonReturnCode.HS_ERROR_INVALID_INPUT);
 
                 if (!options.HasFlag(SmartCardConfigOptions.XMLFILEPATH) && !options.HasFlag(SmartCardConfigOptions.XMLSTRING))

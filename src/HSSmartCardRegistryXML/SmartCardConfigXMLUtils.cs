@@ -127,7 +127,7 @@ namespace HSSmartCardRegistryXML
                     throw new CommonException("The XML File Path/XML String argument is invalid", CommonReturnCode.ERR_INVALID_PARAMETERS);
                 }
 
-                if (scOptions == 0)
+                if (scOptions == SmartCardConfigOptions.UNKNOWN)
                 {
                     throw new CommonException("The Smart Card Config Options flag is invalid", CommonReturnCode.ERR_INVALID_PARAMETERS);
                 }
